@@ -66,7 +66,7 @@ namespace NationalInstruments.Skyline.DataStore.Core
 
             // Quote keeps the selector as an expression tree so the query provider can translate
             // it instead of running a delegate.
-            var lambdaMethodExpression = Expression.Call(
+            Expression lambdaMethodExpression = Expression.Call(
                 typeof(Queryable),
                 "Select",
                 new Type[] { source.ElementType, selectorLambda.Body.Type },

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Reflection;
 
 namespace NationalInstruments.Skyline.DataStore.Providers.Git
 {
@@ -296,6 +297,27 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
 
             return 1;
         }
+
+        public long Update(Expression<System.Func<T, bool>> match, Changes<T> changes)
+        {
+            var item = Get(match).FirstOrDefault();
+            if (item == null)
+            {
+                return 0;
+            }
+
+            foreach (var change in changes)
+            {
+                // Value-type members come boxed in a Convert node, as Changes.Add builds them.
+                var body = change.PropertyExpression.Body;
+                var member = (MemberExpression)(body is UnaryExpression convert ? convert.Operand : body);
+                ((PropertyInfo)member.Member).SetValue(item, change.Value);
+            }
+
+            return Replace(match, item);
+        }
+
+        public IQueryable AsQueryable() => GetAll().AsQueryable();
 
         // Helper method to commit changes
         private void Commit(Branch branch, TreeDefinition definition, string commitMessage)

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using MongoDB.Driver;
+using NationalInstruments.Skyline.DataStore.Core;
 
 namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
 {

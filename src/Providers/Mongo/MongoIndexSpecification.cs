@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using MongoDB.Driver;
+using NationalInstruments.Skyline.DataStore.Core;
 
 namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
 {
@@ -60,7 +61,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
             {
                 IndexKeysDefinition<T> definiton;
                 // Any order other than Ascending becomes a descending key.
-                if (key.Properties.OrderBy == IndexKey.Order.Ascending)
+                if (key.Properties.OrderBy == IndexKeyOrderBy.Ascending)
                 {
                     definiton = builder.Ascending(key.Selector);
                 }
