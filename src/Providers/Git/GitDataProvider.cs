@@ -71,8 +71,11 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
             var rootProperty = Expression.Property(Expression.Convert(match.Parameters.First(), typeof(IItem)), typeof(IItem).GetMethod("get_Id"));
             var expression = MemberEqualsToValueExpression.FromLinqExpression(match, System.Linq.Expressions.Expression.Lambda<System.Func<T, string>>(rootProperty, match.Parameters.First()));
 
-            // Removing a missing name leaves the definition unchanged, yet a commit is still
-            // written and 1 is returned.
+            if (!branch.Tip.Tree.Any(entry => entry.Name == expression.Value))
+            {
+                return 0;
+            }
+
             definition.Remove(expression.Value);
 
             // This will delete the item from the git repository.
@@ -139,9 +142,10 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
             List<T> result = new List<T>();
             foreach (var treeEntry in treeEntries)
             {
-                // Unlike Get(match), Id is not set from the file name here, so items whose
-                // serializer drops Id come back with a null Id.
-                result.Add(_serializer.Deserialize(((Blob)treeEntry.Target).GetContentText()));
+                T item = _serializer.Deserialize(((Blob)treeEntry.Target).GetContentText());
+                // Id is restored from the file name, as in Get(match).
+                item.Id = treeEntry.Name;
+                result.Add(item);
             }
             return result;
         }
@@ -222,7 +226,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
             {
                 // Duplicates are reported after the commit, so callers see the exception even
                 // though the other items were saved.
-                throw new ProviderDuplicateKeyException<T>("Duplicated items", Enumerable.Empty<T>(), alreadyExistingItems);
+                throw new ProviderDuplicateKeyException<T>("Duplicated items", nonExistingItems.ToList(), alreadyExistingItems);
             }
         }
 
