@@ -47,16 +47,16 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
             member = null;
             constant = null;
             // This matches Enumerable.Contains(source, value), the static extension form with two
-            // arguments.
+            // arguments, and KeyCollection.Contains(value), the instance form with one.
             if (node.Method.Name != "Contains")
             {
                 return false;
             }
-            if (node.Arguments.Count != 2)
+            if (node.Arguments.Count != (node.Object == null ? 2 : 1))
             {
                 return false;
             }
-            Expression firstArgument = node.Arguments[0];
+            Expression firstArgument = node.Object ?? node.Arguments[0];
             if (firstArgument.NodeType != ExpressionType.MemberAccess)
             {
                 return false;
@@ -72,7 +72,7 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
                 return false;
             }
             member = memberExpression.Expression;
-            constant = node.Arguments[1];
+            constant = node.Arguments[node.Arguments.Count - 1];
             // A key argument of another type, even one that converts, is left unchanged.
             return constant.Type == typeof (TKey);
         }
