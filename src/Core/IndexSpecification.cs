@@ -42,10 +42,6 @@ namespace NationalInstruments.Skyline.DataStore.Core
         [SuppressMessage("Design", "CA1034:Nested types should not be visible", Justification = "Suppressed to enable code analysis ruleset. Evaluate and potentially fix.")]
         public class Builder
         {
-            /// <summary>
-            /// The builder hands this same list to each built specification, so selectors added
-            /// after Build also appear in earlier results.
-            /// </summary>
             private List<IndexKeySelector<T>> _keySelectors;
             private bool _isUnique;
             private string _name;
@@ -72,7 +68,7 @@ namespace NationalInstruments.Skyline.DataStore.Core
                 }
 
                 return new IndexSpecification<T>(
-                     _keySelectors,
+                     new List<IndexKeySelector<T>>(_keySelectors),
                      _isUnique,
                      _name);
             }

@@ -62,12 +62,11 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
 
             foreach (var indexSpecification in indexSpecifications)
             {
-                // The partial filter expression is not carried over here; only CreateIndex applies
-                // it.
-                var createIndexOptions = new CreateIndexOptions
+                var createIndexOptions = new CreateIndexOptions<T>
                 {
                     Name = indexSpecification.Name,
-                    Unique = indexSpecification.Unique
+                    Unique = indexSpecification.Unique,
+                    PartialFilterExpression = indexSpecification.PartialFilterExpression
                 };
                 var indexModel = new CreateIndexModel<T>(indexSpecification.KeysDefinition, createIndexOptions);
                 CreateOrUpdateIndex(indexModel);
@@ -86,13 +85,17 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
             }
             catch (MongoCommandException mongoCommandException)
             {
-                // Command failures with any other code name are not rethrown from here.
+                // Command failures with any other code name are rethrown.
                 if (IsCommandExceptionForOptionsConflict(mongoCommandException))
                 {
                     // Dropping is done by name, so the specification's Name must match the
                     // existing index's name for the rebuild to succeed.
                     Collection.Indexes.DropOne(createIndexModel.Options.Name);
                     Collection.Indexes.CreateOne(createIndexModel);
+                }
+                else
+                {
+                    throw;
                 }
             }
         }

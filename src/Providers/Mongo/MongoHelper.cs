@@ -44,7 +44,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
                     var objectId = MongoDB.Bson.ObjectId.Parse(id);
                     instances.Add(objectId);
                 }
-                catch (MongoDB.Bson.BsonException)
+                catch (System.FormatException)
                 {
                     throw new InvalidObjectIdException("Invalid id format.", id);
                 }
