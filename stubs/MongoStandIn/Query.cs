@@ -228,8 +228,7 @@ namespace MongoStandIn
 
         private static IEnumerable<BsonDocument> Sort(IEnumerable<BsonDocument> documents, BsonDocument keys)
         {
-            var list = documents.ToList();
-            var sorted = list.OrderBy(document => 0);
+            var sorted = documents.OrderBy(document => 0);
             foreach (var key in keys)
             {
                 var direction = key.Value.ToInt32();
