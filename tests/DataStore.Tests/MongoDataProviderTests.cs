@@ -96,6 +96,7 @@ namespace NationalInstruments.Skyline.DataStore.Tests
             Assert.Equal(new[] { "4", "2", "1", "3", "5" }, Ids(_provider.Get(w => w.Size > 0, new OrderByQuery<Widget>(w => w.Size))));
             Assert.Equal(new[] { "3", "4" }, Ids(_provider.Get(w => w.Size > 0, new PaginationQuery(2, 2))));
             Assert.Equal(new[] { "3", "1" }, Ids(_provider.Get(w => w.Size < 9, new OrderByQuery<Widget>(w => w.Size, true), new PaginationQuery(0, 2))));
+            Assert.Empty(_provider.Get(w => w.Size > 0, new PaginationQuery(0, 0)));
             Assert.Equal(5, _provider.GetAll().Count());
             Assert.Equal(2, _provider.Count(w => w.Name == "nut"));
             Assert.Equal(5, _provider.CountAll());
@@ -216,6 +217,7 @@ namespace NationalInstruments.Skyline.DataStore.Tests
             Assert.Equal(new[] { "1", "4", "3", "5", "2" }, PageThrough(sort.Descending(w => w.Made).Ascending(w => w.Id), w => ContinuationToken.BuildToken(w.Made, w.Id), t => ContinuationToken.DecodeToken<Widget>(t, w => w.Made, w => w.Id, true)));
             Assert.Equal(new[] { "4", "1", "3", "2", "5" }, PageThrough(sort.Ascending(w => w.Weight).Ascending(w => w.Id), w => ContinuationToken.BuildToken(w.Weight, w.Id), t => ContinuationToken.DecodeToken<Widget>(t, w => w.Weight, w => w.Id)));
             Assert.Equal(new[] { "2", "4", "3", "1", "5" }, PageThrough(sort.Ascending(w => w.Color).Ascending(w => w.Id), w => ContinuationToken.BuildToken(w.Color, w.Id), t => ContinuationToken.DecodeToken<Widget>(t, w => w.Color, w => w.Id)));
+            Assert.Equal(new[] { "1", "5", "3", "2", "4" }, PageThrough(sort.Descending(w => w.Color).Ascending(w => w.Id), w => ContinuationToken.BuildToken(w.Color, w.Id), t => ContinuationToken.DecodeToken<Widget>(t, w => w.Color, w => w.Id, true)));
             Assert.Throws<ArgumentException>(() => ContinuationToken.DecodeToken<Widget>(ContinuationToken.BuildToken("noseparator"), w => w.Made, w => w.Id));
         }
 

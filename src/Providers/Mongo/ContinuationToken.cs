@@ -170,9 +170,10 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
                 return Builders<TDoc>.Filter.Eq(fieldSelector, null) & tiebreakerFilter;
             }
 
-            // Strings are stored in the token unchanged, so no parsing is needed.
+            // Strings are stored in the token unchanged, so no parsing is needed. Descending puts
+            // nulls last, so they follow every smaller value; MongoDB's $lt on a string skips them.
             var value = valueString;
-            var filter = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, value) : Builders<TDoc>.Filter.Gt(fieldSelector, value);
+            var filter = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, value) | Builders<TDoc>.Filter.Eq(fieldSelector, null) : Builders<TDoc>.Filter.Gt(fieldSelector, value);
             return filter | (Builders<TDoc>.Filter.Eq(fieldSelector, value) & tiebreakerFilter);
         }
 

@@ -274,7 +274,13 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
                 var skip = Math.Max(0, pagination.Skip);
                 result = result.Skip(skip);
 
-                // A Take of -1 or lower means no limit; a Take of 0 still returns no documents.
+                // A Take of -1 or lower means no limit; a Take of 0 returns no documents without
+                // asking MongoDB, which refuses a limit of 0.
+                if (pagination.Take == 0)
+                {
+                    return Enumerable.Empty<T>().AsQueryable();
+                }
+
                 if (pagination.Take > -1)
                 {
                     result = result.Take(pagination.Take);
