@@ -40,8 +40,9 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
             var binaryExpression = body as BinaryExpression;
             var memberExpression = binaryExpression.Left as MemberExpression;
             Expression valueExpression = binaryExpression.Right;
-            // The member may be on either side, so "x == p.Id" is accepted as well.
-            if (memberExpression == null)
+            // The member may be on either side, so "x == p.Id" is accepted as well; a captured
+            // variable or static member on the left is the value.
+            if (memberExpression?.Expression == null || memberExpression.Expression is ConstantExpression)
             {
                 memberExpression = binaryExpression.Right as MemberExpression;
                 valueExpression = binaryExpression.Left;

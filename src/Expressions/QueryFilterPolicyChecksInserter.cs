@@ -71,11 +71,11 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
             if (node.Type == typeof (bool))
             {
                 Expression currentNode = BooleanExpressionContexts.Pop();
-                // A different instance on top means a check was added to this node; it then
-                // replaces whatever base.Visit returned.
+                // A different instance on top means a check was added to this node; the checks
+                // then wrap the node as base.Visit returned it, with its children's checks.
                 if (!ReferenceEquals(currentNode, node))
                 {
-                    return currentNode;
+                    return ReplaceCheckedNode(currentNode, node, result);
                 }
             }
 
@@ -100,7 +100,7 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
         {
             // Only direct properties of the lambda's own parameter count, such as p.Name; p.A.B
             // gets a check only for p.A.
-            return node.Member.MemberType == MemberTypes.Property && node.Expression.NodeType == ExpressionType.Parameter &&
+            return node.Member.MemberType == MemberTypes.Property && node.Expression?.NodeType == ExpressionType.Parameter &&
                    ReferenceEquals(node.Expression, _lambdaParameterExpression);
         }
 
@@ -128,6 +128,18 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
 
             // The member is returned as it is; the change is carried only through the stack.
             return node;
+        }
+
+        private static Expression ReplaceCheckedNode(Expression checkedNode, Expression node, Expression result)
+        {
+            // Walks down the AndAlso checks built around node and puts result in its place.
+            if (ReferenceEquals(checkedNode, node))
+            {
+                return result;
+            }
+
+            var check = (BinaryExpression)checkedNode;
+            return check.Update(check.Left, null, ReplaceCheckedNode(check.Right, node, result));
         }
     }
 }

@@ -79,7 +79,7 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
         {
             // Only property reads straight off a parameter count as root; fields and nested reads
             // are handled through their parent.
-            return node.Member.MemberType == MemberTypes.Property && node.Expression.NodeType == ExpressionType.Parameter;
+            return node.Member.MemberType == MemberTypes.Property && node.Expression?.NodeType == ExpressionType.Parameter;
         }
 
         private Expression CreateIsAllowedCall(MemberExpression node)
@@ -99,14 +99,27 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
 
         private Expression UpdateStripMemberDataIfNotAuthorizedExpression(MemberExpression newNode, Expression parentNode)
         {
-            // Assumes the rewritten child is the conditional built for the root member; any other
-            // shape makes this cast null and throws.
-            return Expression.Condition((newNode.Expression as ConditionalExpression).Test, parentNode, Expression.Default(parentNode.Type));
+            // The test is lifted from the conditional built for the root member; with none below,
+            // the rewritten node keeps the checks inside it.
+            var test = GetPolicyCheckTest(newNode.Expression);
+            return test == null ? newNode : Expression.Condition(test, parentNode, Expression.Default(parentNode.Type));
         }
 
         private Expression UpdateStripMemberDataIfNotAuthorizedExpression(MethodCallExpression newNode, Expression parentNode)
         {
-            return Expression.Condition((newNode.Object as ConditionalExpression).Test, parentNode, Expression.Default(parentNode.Type));
+            var test = GetPolicyCheckTest(newNode.Object);
+            return test == null ? newNode : Expression.Condition(test, parentNode, Expression.Default(parentNode.Type));
+        }
+
+        private static Expression GetPolicyCheckTest(Expression child)
+        {
+            // The conditional may sit below instance calls made on the member, as in p.Name.Trim().
+            while (child is MethodCallExpression call && call.Object != null)
+            {
+                child = call.Object;
+            }
+
+            return (child as ConditionalExpression)?.Test;
         }
     }
 }

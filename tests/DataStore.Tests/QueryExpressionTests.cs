@@ -56,6 +56,12 @@ namespace NationalInstruments.Skyline.DataStore.Tests
             var query = DynamicQueryableExtensions.Where<Record>(Records.AsQueryable(), "Name == \"a\" && Age > 20", FilterChecks(Rights()));
 
             Assert.Equal(new[] { "1" }, Ids(query));
+
+            var rights = Rights();
+            rights.SetResourcesThatCanAccessMember(r => r.Tags, new[] { "2", "3" });
+            Expression<Func<Record, bool>> nested = r => r.Tags.Any(t => t.Value != r.Name);
+            Assert.Equal(new[] { "3" }, Records.AsQueryable().Where((Expression<Func<Record, bool>>)FilterChecks(rights)(nested)).Select(r => r.Id));
+            Assert.Equal(new[] { "1" }, Ids(DynamicQueryableExtensions.Where<Record>(Records.AsQueryable(), "Name == \"a\" && Age < DateTime.UtcNow.Year", FilterChecks(rights))));
         }
 
         [Fact]
@@ -84,6 +90,10 @@ namespace NationalInstruments.Skyline.DataStore.Tests
 
             var rows = query.Cast<object>().Select(row => row.ToString()).ToList();
             Assert.Equal(new[] { "{ City = Austin, Tag =  }", "{ City = , Tag = v2 }", "{ City = , Tag =  }" }, rows);
+
+            query = DynamicQueryableExtensions.Select(Records.AsQueryable(), "new (Name.Trim().Length as Length, DateTime.UtcNow.Year > Age as Known)", ProjectionChecks(Rights()));
+            rows = query.Cast<object>().Select(row => row.ToString()).ToList();
+            Assert.Equal(new[] { "{ Length = 1, Known = True }", "{ Length = 0, Known = True }", "{ Length = 1, Known = True }" }, rows);
         }
 
         [Fact]
