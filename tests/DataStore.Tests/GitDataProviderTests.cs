@@ -110,6 +110,10 @@ namespace NationalInstruments.Skyline.DataStore.Tests
             Assert.Equal("new", provider.Get(n => n.Id == "a").Single().Text);
             Assert.Equal(0, provider.Replace(n => n.Id == "b", new Note { Id = "b" }));
             Assert.Equal(1, provider.CountAll());
+
+            Assert.Equal(1, provider.Replace(n => n.Id == "a", new Note { Text = "no id" }));
+            Assert.Equal("no id", provider.Get(n => n.Id == "a").Single().Text);
+            Assert.Equal(1, provider.CountAll());
         }
 
         [Fact]
@@ -129,14 +133,19 @@ namespace NationalInstruments.Skyline.DataStore.Tests
         public void InsertBatch_WithExistingIds_CommitsTheNewItemsAndReportsBoth()
         {
             var provider = new GitDataProvider<Note>(_context);
-            provider.Insert(new Note { Id = "a", Text = "kept" });
+            var kept = new Note { Id = "a", Text = "kept" };
+            var firstTwin = new Note { Id = "a", Text = "first twin" };
+            var firstError = Assert.Throws<ProviderDuplicateKeyException<Note>>(() => provider.Insert(new[] { kept, firstTwin }));
+            Assert.Equal(new[] { kept }, firstError.ProcessedItems);
+            Assert.Equal(new[] { firstTwin }, firstError.DuplicateItems);
             var duplicate = new Note { Id = "a", Text = "dup" };
             var fresh = new Note { Id = "b", Text = "fresh" };
+            var twin = new Note { Id = "b", Text = "twin" };
 
-            var error = Assert.Throws<ProviderDuplicateKeyException<Note>>(() => provider.Insert(new[] { duplicate, fresh }));
+            var error = Assert.Throws<ProviderDuplicateKeyException<Note>>(() => provider.Insert(new[] { duplicate, fresh, twin }));
 
             Assert.Equal(new[] { fresh }, error.ProcessedItems);
-            Assert.Equal(new[] { duplicate }, error.DuplicateItems);
+            Assert.Equal(new[] { twin, duplicate }, error.DuplicateItems);
             Assert.Equal("fresh", provider.Get(n => n.Id == "b").Single().Text);
             Assert.Equal("kept", provider.Get(n => n.Id == "a").Single().Text);
         }

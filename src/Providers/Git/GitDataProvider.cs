@@ -198,13 +198,20 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
                 throw new System.ArgumentNullException(nameof(newItems));
             }
 
-            // The branch is looked up by friendly name; when it is missing, all items go into its
-            // first commit without any duplicate check.
+            // The branch is looked up by friendly name; when it is missing, the items go into its
+            // first commit, and only an Id repeated within the batch is a duplicate.
             var branch = Context.Repository.Branches.Where(br => br.FriendlyName == Branch).FirstOrDefault();
             //create brach
             if (branch == null)
             {
-                CreateBranchAndInsert(newItems);
+                var batchDuplicates = GetAlreadyExistingItems(null, newItems);
+                var batchItems = newItems.Except(batchDuplicates).ToList();
+                CreateBranchAndInsert(batchItems);
+                if (batchDuplicates.Any())
+                {
+                    throw new ProviderDuplicateKeyException<T>("Duplicated items", batchItems, batchDuplicates);
+                }
+
                 return;
             }
 
@@ -232,20 +239,22 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
 
         private IEnumerable<T> GetAlreadyExistingItems(Branch branch, IEnumerable<T> newItems)
         {
-            // Distinct uses the item's equality; for StringItem that is Id plus Data.
-            var existingItems = newItems.Distinct();
+            // The first item of each Id is kept; items without an Id are all kept, as each later
+            // receives its content hash as id.
+            var ids = new HashSet<string>();
+            var existingItems = newItems.Where(item => string.IsNullOrEmpty(item.Id) || ids.Add(item.Id)).ToList();
 
-            var tree = branch.Tip.Tree;
+            var tree = branch?.Tip.Tree;
             var duplicateKeyErrorItems = new List<T>();
-            // Except also works as a set operation, so this adds nothing; only ids already present
-            // in the tree are flagged.
+            // A later item repeating an Id of the batch is flagged, then the ids already present
+            // in the tree.
             duplicateKeyErrorItems.AddRange(newItems.Except(existingItems));
 
             foreach (var item in existingItems)
             {
                 // An item with a null or empty Id matches no entry here and later receives its
                 // content hash as id.
-                if ((tree.Where(blob => blob.TargetType == TreeEntryTargetType.Blob && blob.Name == item.Id)).Any())
+                if (tree != null && (tree.Where(blob => blob.TargetType == TreeEntryTargetType.Blob && blob.Name == item.Id)).Any())
                 {
                     duplicateKeyErrorItems.Add(item);
                 }
@@ -292,7 +301,8 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
             //delete the old item
             definition.Remove(treeEntry.Name);
 
-            //insert the new item
+            //insert the new item, under the id it replaces
+            newItem.Id = treeEntry.Name;
             var items = Enumerable.Repeat(newItem, 1);
             AddBlobsToTreeDefinition(items, definition);
             var message = GetCommitMessage(items);
