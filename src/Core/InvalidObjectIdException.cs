@@ -74,6 +74,7 @@ namespace NationalInstruments.Skyline.DataStore.Core
         protected InvalidObjectIdException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            ObjectId = info.GetString("ObjectId");
         }
 
         /// <summary>

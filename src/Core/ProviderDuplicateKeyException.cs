@@ -45,6 +45,8 @@ namespace NationalInstruments.Skyline.DataStore.Core
             SerializationInfo info,
             StreamingContext context) : base(info, context)
         {
+            ProcessedItems = (IEnumerable<T>)info.GetValue(nameof(ProcessedItems), typeof(IEnumerable<T>));
+            DuplicateItems = (IEnumerable<T>)info.GetValue(nameof(DuplicateItems), typeof(IEnumerable<T>));
         }
 
         /// <summary>
