@@ -247,9 +247,9 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
         {
             // RoundtripKind keeps the Kind written by the "o" format, so a UTC time comes back as
             // UTC instead of being shifted to local time.
-            var isiValid = DateTime.TryParse(dateTimeString, null, System.Globalization.DateTimeStyles.RoundtripKind, out var value);
+            var isValid = DateTime.TryParse(dateTimeString, null, System.Globalization.DateTimeStyles.RoundtripKind, out var value);
 
-            if (!isiValid)
+            if (!isValid)
             {
                 throw new ArgumentException("DateTime was not a valid ISO8601 string.", nameof(dateTimeString));
             }

@@ -25,9 +25,9 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
         }
 
         /// <summary>
-        /// The mongo database settings
+        /// The mongo database credential
         /// </summary>
-        private MongoCredential DatabaseSettings => _clientSettings.Credential;
+        private MongoCredential Credential => _clientSettings.Credential;
 
         /// <summary>
         /// The database opertations can be performed on

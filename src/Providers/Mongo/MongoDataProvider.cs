@@ -37,10 +37,10 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
             : this(context, documentName)
         {
             optionalMongoConfiguration.ModelRegistrar?.RegisterModel();
-            var shouldCreateIndexes = optionalMongoConfiguration.IndexSpecifications;
-            if (shouldCreateIndexes != null)
+            var indexSpecifications = optionalMongoConfiguration.IndexSpecifications;
+            if (indexSpecifications != null)
             {
-                CreateOrUpdateIndexes(shouldCreateIndexes);
+                CreateOrUpdateIndexes(indexSpecifications);
             }
         }
 

@@ -59,18 +59,18 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
 
             foreach (var key in keySelectors)
             {
-                IndexKeysDefinition<T> definiton;
+                IndexKeysDefinition<T> definition;
                 // Any order other than Ascending becomes a descending key.
                 if (key.Properties.OrderBy == IndexKeyOrderBy.Ascending)
                 {
-                    definiton = builder.Ascending(key.Selector);
+                    definition = builder.Ascending(key.Selector);
                 }
                 else
                 {
-                    definiton = builder.Descending(key.Selector);
+                    definition = builder.Descending(key.Selector);
                 }
 
-                keys.Add(definiton);
+                keys.Add(definition);
             }
 
             return builder.Combine(keys);
