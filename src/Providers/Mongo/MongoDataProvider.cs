@@ -281,7 +281,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
                     return Enumerable.Empty<T>().AsQueryable();
                 }
 
-                if (pagination.Take > -1)
+                if (pagination.Take > PaginationQuery.DefaultTake)
                 {
                     result = result.Take(pagination.Take);
                 }

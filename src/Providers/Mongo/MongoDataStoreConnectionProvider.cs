@@ -20,7 +20,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
         public ConnectionSettings GetDataStoreConnectionSettings()
         {
             // Mongo Cs might contain database identifier
-            var mongoConnectionString = _serviceSettings.GetSettingOrDefault("Mongo.CustomConnectionString", string.Empty);
+            var mongoConnectionString = _serviceSettings.GetSettingOrDefault(MongoConfigurationConstants.MongoCustomConnectionString, string.Empty);
             if (string.IsNullOrEmpty(mongoConnectionString))
             {
                 mongoConnectionString = BuildConnectionString();
