@@ -45,7 +45,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
             // Builds "p => ((IItem)p).Id" so the filter must be an equality on Id; any other shape
             // throws NotSupportedException.
             var rootProperty = Expression.Property(Expression.Convert(match.Parameters.First(), typeof(IItem)), typeof(IItem).GetMethod("get_Id"));
-            var expression = MemberEqualsToValueExpression.FromLinqExpression(match, System.Linq.Expressions.Expression.Lambda<System.Func<T, string>>(rootProperty, match.Parameters.First()));
+            var expression = MemberEqualsToValueExpression.FromLinqExpression(match, Expression.Lambda<System.Func<T, string>>(rootProperty, match.Parameters.First()));
 
             // Tree entries are named by item id, so the count is 0 or 1 for a flat tree of blobs.
             return tree.Count(item => item.Name == expression.Value);
@@ -69,7 +69,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
             var definition = TreeDefinition.From(branch.Tip.Tree);
 
             var rootProperty = Expression.Property(Expression.Convert(match.Parameters.First(), typeof(IItem)), typeof(IItem).GetMethod("get_Id"));
-            var expression = MemberEqualsToValueExpression.FromLinqExpression(match, System.Linq.Expressions.Expression.Lambda<System.Func<T, string>>(rootProperty, match.Parameters.First()));
+            var expression = MemberEqualsToValueExpression.FromLinqExpression(match, Expression.Lambda<System.Func<T, string>>(rootProperty, match.Parameters.First()));
 
             if (!branch.Tip.Tree.Any(entry => entry.Name == expression.Value))
             {
@@ -100,7 +100,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
             var treeEntries = branch.Tip.Tree;
 
             var rootProperty = Expression.Property(Expression.Convert(match.Parameters.First(), typeof(IItem)), typeof(IItem).GetMethod("get_Id"));
-            var expression = MemberEqualsToValueExpression.FromLinqExpression(match, System.Linq.Expressions.Expression.Lambda<System.Func<T, string>>(rootProperty, match.Parameters.First()));
+            var expression = MemberEqualsToValueExpression.FromLinqExpression(match, Expression.Lambda<System.Func<T, string>>(rootProperty, match.Parameters.First()));
 
             // Only root-level blobs whose file name equals the requested id can match.
             var treeEntry = treeEntries.Where(obj => obj.TargetType == TreeEntryTargetType.Blob && obj.Name == expression.Value).FirstOrDefault();
@@ -286,7 +286,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
             var tree = Context.Repository.Branches[Branch]?.Tip?.Tree ?? throw new System.InvalidOperationException();
 
             var rootProperty = Expression.Property(Expression.Convert(match.Parameters.First(), typeof(IItem)), typeof(IItem).GetMethod("get_Id"));
-            var expression = MemberEqualsToValueExpression.FromLinqExpression(match, System.Linq.Expressions.Expression.Lambda<System.Func<T, string>>(rootProperty, match.Parameters.First()));
+            var expression = MemberEqualsToValueExpression.FromLinqExpression(match, Expression.Lambda<System.Func<T, string>>(rootProperty, match.Parameters.First()));
 
             var treeEntries = tree.Where(obj => obj.TargetType == TreeEntryTargetType.Blob && obj.Name == expression.Value);
             var treeEntry = treeEntries.FirstOrDefault();

@@ -172,9 +172,8 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
 
             // Strings are stored in the token unchanged, so no parsing is needed. Descending puts
             // nulls last, so they follow every smaller value; MongoDB's $lt on a string skips them.
-            var value = valueString;
-            var filter = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, value) | Builders<TDoc>.Filter.Eq(fieldSelector, null) : Builders<TDoc>.Filter.Gt(fieldSelector, value);
-            return filter | (Builders<TDoc>.Filter.Eq(fieldSelector, value) & tiebreakerFilter);
+            var filter = descending ? Builders<TDoc>.Filter.Lt(fieldSelector, valueString) | Builders<TDoc>.Filter.Eq(fieldSelector, null) : Builders<TDoc>.Filter.Gt(fieldSelector, valueString);
+            return filter | (Builders<TDoc>.Filter.Eq(fieldSelector, valueString) & tiebreakerFilter);
         }
 
         //// Generic methods
