@@ -201,29 +201,20 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
             // The branch is looked up by friendly name; when it is missing, the items go into its
             // first commit, and only an Id repeated within the batch is a duplicate.
             var branch = Context.Repository.Branches.Where(br => br.FriendlyName == Branch).FirstOrDefault();
-            //create brach
-            if (branch == null)
-            {
-                var batchDuplicates = GetAlreadyExistingItems(null, newItems);
-                var batchItems = newItems.Except(batchDuplicates).ToList();
-                CreateBranchAndInsert(batchItems);
-                if (batchDuplicates.Any())
-                {
-                    throw new ProviderDuplicateKeyException<T>("Duplicated items", batchItems, batchDuplicates);
-                }
-
-                return;
-            }
-
-            var definition = TreeDefinition.From(branch.Tip.Tree);
             var alreadyExistingItems = GetAlreadyExistingItems(branch, newItems);
 
             //insert new items
-            var nonExistingItems = newItems.Except(alreadyExistingItems);
+            var nonExistingItems = newItems.Except(alreadyExistingItems).ToList();
+            //create brach
+            if (branch == null)
+            {
+                CreateBranchAndInsert(nonExistingItems);
+            }
             // New items are committed before the duplicate exception is thrown, so a partly
             // duplicate batch still stores its new items.
-            if (nonExistingItems.Any())
+            else if (nonExistingItems.Any())
             {
+                var definition = TreeDefinition.From(branch.Tip.Tree);
                 AddBlobsToTreeDefinition(nonExistingItems, definition);
                 Commit(branch, definition, GetCommitMessage(nonExistingItems));
             }
@@ -233,7 +224,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Git
             {
                 // Duplicates are reported after the commit, so callers see the exception even
                 // though the other items were saved.
-                throw new ProviderDuplicateKeyException<T>("Duplicated items", nonExistingItems.ToList(), alreadyExistingItems);
+                throw new ProviderDuplicateKeyException<T>("Duplicated items", nonExistingItems, alreadyExistingItems);
             }
         }
 
